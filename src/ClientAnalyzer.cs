@@ -38,7 +38,7 @@ namespace Lordador.HouseRules.Analyzers
             context.EnableConcurrentExecution();
             context.RegisterCompilationStartAction(startContext =>
             {
-                Settings settings = new Settings(startContext.Options);
+                Settings settings = Settings.From(startContext.Options);
 
                 startContext.RegisterSyntaxNodeAction(AnalyzeValueAccess, SyntaxKind.SimpleMemberAccessExpression);
                 startContext.RegisterSyntaxNodeAction(nodeContext => AnalyzeInterpolation(nodeContext, settings),
@@ -46,10 +46,10 @@ namespace Lordador.HouseRules.Analyzers
                 startContext.RegisterSyntaxNodeAction(nodeContext => AnalyzeInvocation(nodeContext, settings),
                     SyntaxKind.InvocationExpression);
 
-                if (!settings.Prefix.IsEmpty)
+                if (settings.TailwindPrefix is not null)
                 {
                     // The prefix is lowered once per compilation rather than once per literal.
-                    string prefix = settings.Prefix.ToLowerInvariant();
+                    string prefix = settings.TailwindPrefix.ToLowerInvariant();
 
                     startContext.RegisterSyntaxNodeAction(
                         nodeContext => AnalyzeStringLiteral(nodeContext, prefix),
@@ -291,7 +291,7 @@ namespace Lordador.HouseRules.Analyzers
             }
 
             // One literal can yield several reports, all placed on the same literal.
-            foreach ((string token, string suggestion) in Tailwind.ImportantPrefixes(text, prefix))
+            foreach ((int _, string token, string suggestion) in Tailwind.ImportantPrefixMatches(text, prefix))
             {
                 UserCode.Report(context, Rules.ImportantPrefix, context.Node.GetLocation(), token, suggestion);
             }

@@ -53,7 +53,7 @@ public sealed class CodeStyleAnalyzer : DiagnosticAnalyzer
 
         context.RegisterCompilationStartAction(static compilationContext =>
         {
-            var settings = Settings.ForCompilation(compilationContext.Compilation);
+            var settings = Settings.From(compilationContext.Options);
 
             compilationContext.RegisterSyntaxNodeAction(
                 static symbolContext => AnalyzeLocal(symbolContext),

@@ -58,7 +58,7 @@ public sealed class ServicesAnalyzer : DiagnosticAnalyzer
         {
             // Settings are read once per compilation and captured by the method and injection
             // callbacks; the parameter and member callbacks do not use them.
-            var settings = Mvs.ReadSettings(context.Options.AnalyzerConfigOptionsProvider, context.Compilation.AssemblyName);
+            var settings = Settings.From(context.Options);
             context.RegisterSyntaxNodeAction(AnalyzeParameter, SyntaxKind.Parameter);
             context.RegisterSyntaxNodeAction(AnalyzeMember, SyntaxKind.PropertyDeclaration, SyntaxKind.FieldDeclaration);
             context.RegisterSyntaxNodeAction(nodeContext => AnalyzeMethod(nodeContext, settings), SyntaxKind.MethodDeclaration);
