@@ -55,11 +55,9 @@ namespace Lordador.HouseRules.Analyzers
                         nodeContext => AnalyzeStringLiteral(nodeContext, prefix),
                         SyntaxKind.StringLiteralExpression, SyntaxKind.InterpolatedStringText);
                 }
-                else
-                {
-                    startContext.RegisterSyntaxNodeAction(AnalyzeDisabledMember,
-                        SyntaxKind.PropertyDeclaration, SyntaxKind.FieldDeclaration);
-                }
+
+                startContext.RegisterSyntaxNodeAction(AnalyzeDisabledMember,
+                    SyntaxKind.PropertyDeclaration, SyntaxKind.FieldDeclaration);
             });
         }
 

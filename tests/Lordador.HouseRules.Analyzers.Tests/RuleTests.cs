@@ -223,6 +223,17 @@ public class RuleTests
     }
 
     [Fact]
+    public void HR0104_DisabledMemberIsReportedWithATailwindPrefixSet()
+    {
+        var diagnostic = Assert.Single(Analyze.Code("""
+            using Microsoft.AspNetCore.Components;
+            class Page : ComponentBase { bool IsOffline { get; set; } bool IsSubmitDisabled => IsOffline; }
+            """, "house_rules.tailwind_prefix = tw"));
+
+        Assert.Equal("Bind 'IsSubmitDisabled' to IsDefaultDisabled instead of IsOffline", diagnostic.GetMessage());
+    }
+
+    [Fact]
     public void HR0105_PasswordWithAutocompleteOff()
     {
         var diagnostic = Assert.Single(Analyze.Markup("Login.razor", "<input type=\"password\" autocomplete=\"off\" />\n"));
