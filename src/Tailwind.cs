@@ -22,11 +22,12 @@ namespace Lordador.HouseRules.Analyzers
         /// </summary>
         public static IEnumerable<(int Offset, string Token, string Suffixed)> ImportantPrefixMatches(string text, string prefix)
         {
+            string prefixColon = prefix + ":";
             foreach (Match match in ClassToken.Matches(text))
             {
                 string token = match.Value;
                 int start = token[0] == '!' ? 1 : 0;
-                if (string.Compare(token, start, prefix + ":", 0, prefix.Length + 1, StringComparison.OrdinalIgnoreCase) != 0)
+                if (string.Compare(token, start, prefixColon, 0, prefixColon.Length, StringComparison.OrdinalIgnoreCase) != 0)
                 {
                     continue;
                 }
