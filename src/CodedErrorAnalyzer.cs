@@ -94,7 +94,8 @@ namespace Lordador.HouseRules.Analyzers
                 value = conversion.Operand;
             }
 
-            if (value?.ConstantValue.HasValue == true && value.ConstantValue.Value is int number)
+            // An enum member's constant comes back as its underlying int, so the type is checked too.
+            if (value?.ConstantValue.HasValue == true && value.ConstantValue.Value is int number && value.Type?.SpecialType == SpecialType.System_Int32)
             {
                 codes.Add((number, value.Syntax.GetLocation()));
             }

@@ -31,7 +31,7 @@ namespace Lordador.HouseRules.Analyzers
         private static readonly Regex DisabledAttribute = new Regex(@"(?<![\w-])(Disabled|disabled)\s*=\s*""([^""]*)""", RegexOptions.Compiled);
         private static readonly Regex Connectivity = new Regex(@"\bIs(Offline|Online)\b", RegexOptions.Compiled);
         private static readonly Regex Autocomplete = new Regex(@"(?<![\w-])autocomplete\s*=\s*""([^""]*)""", RegexOptions.Compiled | RegexOptions.IgnoreCase);
-        private static readonly Regex ReadOnlyAttribute = new Regex(@"(?<![\w-])(ReadOnly|readonly)(\s*=\s*""([^""]*)"")?", RegexOptions.Compiled);
+        private static readonly Regex ReadOnlyAttribute = new Regex(@"(?<![\w-])(ReadOnly|readonly)(?![\w-])(\s*=\s*""([^""]*)"")?", RegexOptions.Compiled);
         private static readonly Regex PasswordType = new Regex(@"InputType\s*=\s*""(@?InputType\.)?Password""|(?<![\w-])type\s*=\s*""password""", RegexOptions.Compiled | RegexOptions.IgnoreCase);
         private static readonly Regex InputTypeAttribute = new Regex(@"(?<![\w-])type\s*=\s*""([^""]*)""", RegexOptions.Compiled);
         private static readonly Regex VisibilityAttribute = new Regex(@"(?<![\w.:@-])(class|Class|style|Style|hidden)\s*=\s*""", RegexOptions.Compiled);
@@ -43,7 +43,7 @@ namespace Lordador.HouseRules.Analyzers
         /// either side.
         /// </summary>
         private static readonly Regex HidingUtility = new Regex(
-            @"^(?:[\w-]+:)*(hidden|invisible)!?$|^!?d(-(sm|md|lg|xl|xxl))?-none!?$", RegexOptions.Compiled);
+            @"^!?(?:[\w-]+:)*!?(hidden|invisible)!?$|^!?d(-(sm|md|lg|xl|xxl))?-none!?$", RegexOptions.Compiled);
         private static readonly Regex AutocompleteTag = new Regex(@"^<MudAutocomplete\b", RegexOptions.Compiled);
         /// <summary>
         /// The empty entry lets an &lt;input&gt; with no type attribute count as a text input.

@@ -115,7 +115,7 @@ public class BranchTests
     }
 
     [Fact]
-    public void CodedErrorsCountErrorCodeArgumentsAndSkipGeneratedCode()
+    public void CodedErrorsCountIntErrorCodeArgumentsAndSkipEnumsAndGeneratedCode()
     {
         var diagnostics = Analyze.Files("",
             ("App.cs", """
@@ -125,7 +125,11 @@ public class BranchTests
                     void Fail(string message, int errorCode = 0) { }
                     string Missing() => 12.ToCodedError("missing");
                     void Closed() { Fail("closed", errorCode: 12); Fail("late"); Fail("gone"); }
+                    void Flag(System.Enum errorCode) { }
+                    void Flags() { Flag(Stock.Gone); Flag(Billing.Late); }
                 }
+                enum Stock { Gone = 12 }
+                enum Billing { Late = 12 }
                 """),
             ("Orders.g.cs", "class Generated { string Again() => 12.ToCodedError(\"again\"); }"));
 
