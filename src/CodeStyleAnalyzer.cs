@@ -56,19 +56,19 @@ public sealed class CodeStyleAnalyzer : DiagnosticAnalyzer
             var settings = Settings.From(compilationContext.Options);
 
             compilationContext.RegisterSyntaxNodeAction(
-                static symbolContext => AnalyzeLocal(symbolContext),
+                static nodeContext => AnalyzeLocal(nodeContext),
                 SyntaxKind.LocalDeclarationStatement);
 
             compilationContext.RegisterSyntaxNodeAction(
-                static symbolContext => AnalyzeConstructor(symbolContext),
+                static nodeContext => AnalyzeConstructor(nodeContext),
                 SyntaxKind.ConstructorDeclaration);
 
             compilationContext.RegisterSyntaxNodeAction(
-                static symbolContext => AnalyzeField(symbolContext),
+                static nodeContext => AnalyzeField(nodeContext),
                 SyntaxKind.FieldDeclaration);
 
             compilationContext.RegisterSyntaxNodeAction(
-                static symbolContext => AnalyzeProperty(symbolContext),
+                static nodeContext => AnalyzeProperty(nodeContext),
                 SyntaxKind.PropertyDeclaration);
 
             // This action is not static because it captures the settings read once per

@@ -158,8 +158,8 @@ namespace Lordador.HouseRules.Analyzers
                     // other entry points at the first. With three sites for code 12, the first
                     // cites the second and the second and third both cite the first.
                     FileLinePositionSpan other = colliding[index == 0 ? 1 : 0].Location.GetLineSpan();
-                    string otherReason = $"{Path.GetFileName(other.Path)}:{other.StartLinePosition.Line + 1}";
-                    context.ReportDiagnostic(Diagnostic.Create(Rules.DuplicateErrorCode, colliding[index].Location, group.Key, otherReason));
+                    string otherSite = $"{Path.GetFileName(other.Path)}:{other.StartLinePosition.Line + 1}";
+                    context.ReportDiagnostic(Diagnostic.Create(Rules.DuplicateErrorCode, colliding[index].Location, group.Key, otherSite));
                 }
             }
         }

@@ -88,8 +88,8 @@ namespace Lordador.HouseRules.Analyzers
             // Runs before the .razor check so .cshtml files also get the important-prefix rule.
             if (settings.TailwindPrefix is { } prefix)
             {
-                foreach (var (offset, token, prefixed) in Tailwind.ImportantPrefixMatches(markup, prefix))
-                    Report(context, source, Rules.ImportantPrefix, offset, token.Length, token, prefixed);
+                foreach (var (offset, token, suffixed) in Tailwind.ImportantPrefixMatches(markup, prefix))
+                    Report(context, source, Rules.ImportantPrefix, offset, token.Length, token, suffixed);
             }
 
             if (!razor) return;

@@ -54,15 +54,15 @@ public sealed class ServicesAnalyzer : DiagnosticAnalyzer
     {
         context.ConfigureGeneratedCodeAnalysis(GeneratedCodeAnalysisFlags.Analyze | GeneratedCodeAnalysisFlags.ReportDiagnostics);
         context.EnableConcurrentExecution();
-        context.RegisterCompilationStartAction(context =>
+        context.RegisterCompilationStartAction(startContext =>
         {
             // Settings are read once per compilation and captured by the method and injection
             // callbacks; the parameter and member callbacks do not use them.
-            var settings = Settings.From(context.Options);
-            context.RegisterSyntaxNodeAction(AnalyzeParameter, SyntaxKind.Parameter);
-            context.RegisterSyntaxNodeAction(AnalyzeMember, SyntaxKind.PropertyDeclaration, SyntaxKind.FieldDeclaration);
-            context.RegisterSyntaxNodeAction(nodeContext => AnalyzeMethod(nodeContext, settings), SyntaxKind.MethodDeclaration);
-            context.RegisterSyntaxNodeAction(nodeContext => AnalyzeInjection(nodeContext, settings),
+            var settings = Settings.From(startContext.Options);
+            startContext.RegisterSyntaxNodeAction(AnalyzeParameter, SyntaxKind.Parameter);
+            startContext.RegisterSyntaxNodeAction(AnalyzeMember, SyntaxKind.PropertyDeclaration, SyntaxKind.FieldDeclaration);
+            startContext.RegisterSyntaxNodeAction(nodeContext => AnalyzeMethod(nodeContext, settings), SyntaxKind.MethodDeclaration);
+            startContext.RegisterSyntaxNodeAction(nodeContext => AnalyzeInjection(nodeContext, settings),
                 SyntaxKind.Parameter,
                 SyntaxKind.PropertyDeclaration,
                 SyntaxKind.FieldDeclaration);
