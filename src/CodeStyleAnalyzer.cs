@@ -149,7 +149,7 @@ public sealed class CodeStyleAnalyzer : DiagnosticAnalyzer
 
             // The parameter must belong to this constructor. A parameter of a lambda inside the
             // body resolves to a different containing symbol and is not reported.
-            if (SymbolEqualityComparer.Default.Equals(parameter.ContainingSymbol, context.SemanticModel.GetDeclaredSymbol(constructor, context.CancellationToken)))
+            if (SymbolEqualityComparer.Default.Equals(parameter.ContainingSymbol, constructorSymbol))
             {
                 UserCode.Report(context, Rules.FieldCopiedFromConstructor, assignment.GetLocation(), field.Name, parameter.Name);
             }

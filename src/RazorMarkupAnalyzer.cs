@@ -130,7 +130,7 @@ namespace Lordador.HouseRules.Analyzers
                 var inputMatch = InputTag.Match(tag);
                 // The input pattern must match at the very start of the tag, so '<inputs' or an
                 // attribute that mentions 'input' does not count.
-                if (inputMatch?.Success == true && inputMatch.Index == 0)
+                if (inputMatch.Success && inputMatch.Index == 0)
                     AnalyzeInput(context, source, tag, tagStart.Index, inputMatch.Groups[1].Value, omitAutocomplete);
             }
         }
@@ -276,7 +276,7 @@ namespace Lordador.HouseRules.Analyzers
 
             // Only <input> types that take typed text are checked; checkbox, hidden, file and so
             // on are skipped.
-            if (name == "input" && !TextInputTypes.Contains(InputTypeAttribute.Match(tag)?.Success == true ? InputTypeAttribute.Match(tag).Groups[1].Value : "")) return;
+            if (name == "input" && !TextInputTypes.Contains(InputTypeAttribute.Match(tag).Success ? InputTypeAttribute.Match(tag).Groups[1].Value : "")) return;
 
             Report(context, source, Rules.AutocompleteMissing, offset, name.Length + 1, name);
         }

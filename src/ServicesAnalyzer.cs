@@ -83,7 +83,7 @@ public sealed class ServicesAnalyzer : DiagnosticAnalyzer
             return;
         // The location is the type syntax, so the squiggle covers IOptions<T> and not the
         // parameter name.
-        ReportOptions(context, symbol.Type, syntax.Type!.GetLocation());
+        ReportOptions(context, symbol.Type, syntax.Type.GetLocation());
     }
 
     private static void AnalyzeMember(SyntaxNodeAnalysisContext context)
@@ -94,7 +94,7 @@ public sealed class ServicesAnalyzer : DiagnosticAnalyzer
                 // Override properties are skipped for the same reason; fields cannot be overrides
                 // and are always checked.
                 if (context.SemanticModel.GetDeclaredSymbol(syntax, context.CancellationToken) is { IsOverride: false } property)
-                    ReportOptions(context, property.Type, syntax.Type!.GetLocation());
+                    ReportOptions(context, property.Type, syntax.Type.GetLocation());
                 break;
             case FieldDeclarationSyntax syntax:
                 ReportOptions(context, context.SemanticModel.GetTypeInfo(syntax.Declaration.Type, context.CancellationToken).Type, syntax.Declaration.Type.GetLocation());
@@ -222,13 +222,13 @@ public sealed class ServicesAnalyzer : DiagnosticAnalyzer
             // method parameter of the accessor type falls through and is ignored.
             case ParameterSyntax parameter when parameter.Type is not null && IsConstructorParameter(parameter):
                 (type, location, owner) = (
-                    context.SemanticModel.GetTypeInfo(parameter.Type!, context.CancellationToken).Type,
+                    context.SemanticModel.GetTypeInfo(parameter.Type, context.CancellationToken).Type,
                     parameter.GetLocation(),
                     ContainingType(context, parameter));
                 break;
             case PropertyDeclarationSyntax property:
                 (type, location, owner) =
-                    (context.SemanticModel.GetTypeInfo(property.Type!, context.CancellationToken).Type,
+                    (context.SemanticModel.GetTypeInfo(property.Type, context.CancellationToken).Type,
                      property.GetLocation(),
                      ContainingType(context, property));
                 break;
